@@ -6,8 +6,8 @@ using System.Threading;
 using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace Stm32Fx
@@ -22,7 +22,7 @@ namespace Stm32Fx
 
         private AlgoStm32FxParameters _params;
         private VhdlMB3_V03Api _api;
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         public AlgoStm32FxData()
         {
@@ -412,7 +412,7 @@ namespace Stm32Fx
         private AlgoStm32FxParameters _params;
         private AlgoStm32FxData _stm32FxData;
         private bool _enabled = true;
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         public AlgoStm32FxErase(IAlgoFpgaApi api, AlgoStm32FxParameters parameter, AlgoStm32FxData stm32FxData)
         {
@@ -588,7 +588,7 @@ namespace Stm32Fx
         private bool _enabled;
         private AlgoStm32FxParameters _params;
         private AlgoStm32FxData _stm32FxData;
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         public AlgoStm32FxIdCheck(VhdlMB3_V03Api api, AlgoStm32FxParameters param, AlgoStm32FxData stm32FxData)
         {

@@ -5,16 +5,16 @@ using System.Resources;
 using System.Xml.Schema;
 using AlgoFoundation;
 using AlgoPhy;
-using AlbeRo.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverBase.Driver;
 
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using JtagDesignStm32Fx;
 
 using System.Collections.ObjectModel;
 using Collections = System.Collections;
 using AlgoBase;
 using AlgoPhy.FpgaDesign;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using ViperExceptions;
 using Newtonsoft.Json;
 
@@ -160,6 +160,10 @@ namespace Stm32Fx
 
         public uint OptionByteDefaultValue { get; set; }
         public uint OptionByteMask { get; set; }
+
+        public VhdlMB3_V03Api FpgaApiMb3V03 { get; set; }
+
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         
         #endregion
 
@@ -214,13 +218,13 @@ namespace Stm32Fx
                                                                          };
 
             // PowerUp
-            PowerUp = new AlgoStm32FxPowerUp(fpgaApi: FpgaApiMb3V03, parms: Stm32FxParameters);
+            PowerUp = new AlgoStm32FxPowerUp(api: FpgaApiMb3V03, parameter: Stm32FxParameters);
 
             // PowerDown
-            PowerDown = new AlgoStm32FxPowerDown(fpgaApi: FpgaApiMb3V03, parms: Stm32FxParameters);
+            PowerDown = new AlgoStm32FxPowerDown(api: FpgaApiMb3V03, parameter: Stm32FxParameters);
 
             // Operations used before regions are programmed
-            PreRegionOperations.Add(new AlgoStm32FxIdCheck(fpgaApi: FpgaApiMb3V03, parms: Stm32FxParameters, algo: Stm32FxData));
+            PreRegionOperations.Add(new AlgoStm32FxIdCheck(api: FpgaApiMb3V03, param: Stm32FxParameters, stm32FxData: Stm32FxData));
             // The erase operation is also queued by ConstructOperationQueue for the erase job
             // settings.
             EraseOperation = (new AlgoStm32FxErase(FpgaApiMb3V03, Stm32FxParameters, Stm32FxData));
@@ -235,7 +239,7 @@ namespace Stm32Fx
             // check offsets are slice index times slice size.
             Flash.BlankCheckOperation.Add(new AlgoStm32FxBlankCheck(api: FpgaApiMb3V03, parameters: Stm32FxParameters, pageSize: 1024L));
 
-            Flash.Operations.Add(new AlgoStm32FxWrite(fpgaApi: FpgaApiMb3V03, parms: Stm32FxParameters, algo: Stm32FxData, pageSize: 1024L));
+            Flash.Operations.Add(new AlgoStm32FxWrite(api: FpgaApiMb3V03, parameters: Stm32FxParameters, stm32FxData: Stm32FxData, writePageSize: 1024L));
             Flash.Operations.Add(new AlgoStm32FxRead(FpgaApiMb3V03,Stm32FxParameters, 1024L, Stm32FxParameters.FlashStartAddress));
             Flash.Operations.Add(new AlgoStm32FxVerify(FpgaApiMb3V03,Stm32FxParameters,1024L));
             #endregion
@@ -244,7 +248,7 @@ namespace Stm32Fx
             // OTP is added second and becomes region index 1, a single 512-byte slice.
             OtpMemory = new MemoryRegionV4("OTP",numSlices: 1L, sliceSize: 512L,repeatLength: 0L, repeatData: 0xFF,optimalTransferSize: 512L, optional: false, slicedDict: slicedDict, startAddress: (long) Stm32FxParameters.OtpStartAddress);
             MemoryRegions.Add(OtpMemory);
-            OtpMemory.Operations.Add(new AlgoStm32FxWrite(fpgaApi: FpgaApiMb3V03, parms: Stm32FxParameters, algo: Stm32FxData, pageSize: 512L));
+            OtpMemory.Operations.Add(new AlgoStm32FxWrite(api: FpgaApiMb3V03, parameters: Stm32FxParameters, stm32FxData: Stm32FxData, writePageSize: 512L));
             OtpMemory.Operations.Add(new AlgoStm32FxRead(FpgaApiMb3V03, Stm32FxParameters, 512L, Stm32FxParameters.OtpStartAddress));
             OtpMemory.Operations.Add(new AlgoStm32FxVerify(FpgaApiMb3V03, Stm32FxParameters, 512L));
 
@@ -257,7 +261,7 @@ namespace Stm32Fx
 
             // Option bytes become region index 2; they use FpgaApi directly rather than the cast
             // FpgaApiMb3V03.
-            OptionBytes = new AlgoStm32FxOptionBytes4Wrp(name: "Option Bytes", startAddress: Stm32FxParameters.OptionBytesStartAddress, api: FpgaApi,parms: Stm32FxParameters, algo: Stm32FxData, slicedDict: d);
+            OptionBytes = new AlgoStm32FxOptionBytes4Wrp(name: "Option Bytes", memoryMapOffset: Stm32FxParameters.OptionBytesStartAddress, api: FpgaApi,parameters: Stm32FxParameters, stm32FxData: Stm32FxData, regionFeature: d);
 
             MemoryRegions.Add(OptionBytes);
 
@@ -283,10 +287,10 @@ namespace Stm32Fx
         /// </summary>
         public override string CollectDeviceInfo()
         {
-            DeviceInfoValue idCode             = new DeviceInfoValue();
-            DeviceInfoValue wizardStepResponse = new DeviceInfoValue();
+            EmptyAttribute idCode             = new EmptyAttribute();
+            EmptyAttribute wizardStepResponse = new EmptyAttribute();
 
-            DeviceInfoContainer< int, DeviceInfoValue, DeviceInfoValue > fc = new DeviceInfoContainer<int, DeviceInfoValue, DeviceInfoValue>(
+            DriverMap< int, EmptyAttribute, EmptyAttribute > fc = new DriverMap<int, EmptyAttribute, EmptyAttribute>(
                                                      1,
                                                      idCode,
                                                      wizardStepResponse);
@@ -310,7 +314,7 @@ namespace Stm32Fx
             
             
 
-            if (type == ExecutionFlowType.ProgramAndVerify)
+            if (type == ExecutionFlowType.AutomaticExecution)
             {
                 {
                     Console.WriteLine("  Programming/Verify: Add Operation to the Queue: {0} ", PreRegionOperations[0].Name);
@@ -347,7 +351,7 @@ namespace Stm32Fx
                          Console.WriteLine("  Add BLANK CHECK Operation to the Queue: {0} ", Flash.BlankCheckOperation[0].Name);
                          // Blank check is queued only for region 0, so OTP and option bytes are
                          // never blank-checked.
-                         retVal.Enqueue(new DriverOperation(DriverOperationType.BlankCheckAllRegions, enabledRegions: new int[] {0}));
+                         retVal.Enqueue(new DriverOperation(DriverOperationType.BlankCheckAll, enabledRegions: new int[] {0}));
                  }
 // 1
                  if (enabledRegions != null && enabledRegions.Contains(0))
@@ -408,7 +412,7 @@ namespace Stm32Fx
                  }
             
             }
-            else if (type == ExecutionFlowType.ReadAndVerify)
+            else if (type == ExecutionFlowType.ManualExecution)
             {
                     Console.WriteLine("  READ Operation: Add Operation to the Queue: {0} ", PreRegionOperations[0].Name);
                     retVal.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0]));
@@ -417,7 +421,7 @@ namespace Stm32Fx
                     // regions are read in a single step.
                     if (enabledRegions != null && enabledRegions.Length > 0)
                     {
-                        retVal.Enqueue(new DriverOperation(DriverOperationType.ReadRegions, enabledRegions: enabledRegions));
+                        retVal.Enqueue(new DriverOperation(DriverOperationType.Read, enabledRegions: enabledRegions));
 
                     }
                     else

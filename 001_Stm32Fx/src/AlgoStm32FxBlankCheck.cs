@@ -2,13 +2,13 @@ using System;
 using System.Collections.ObjectModel;
 using System.Xml.Serialization;
 using AlgoPhy;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 
 using Collections = System.Collections;
 using AlgoFoundation;
-using AlbeRo.Viper.DriverBase.Algorithm;
-using AlbeRo.Logger;
+using DataIO.Viper.DriverBase.Algorithm;
+using DataIO.Logger;
 using ViperExceptions;
 
 namespace Stm32Fx
@@ -20,7 +20,7 @@ namespace Stm32Fx
     [Serializable]
     public class AlgoStm32FxBlankCheck : IRepeatDataV3
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         
         public AlgoStm32FxBlankCheck(AlgoPhy.IAlgoFpgaApi api, AlgoStm32FxParameters parameters, long pageSize)
         {

@@ -139,7 +139,7 @@ namespace Stm32Fx
                 AlgoRef = this,
                 IsDebug = false,
                 DutId = DutId,
-                JobProcess = JobProcess.None,
+                JobProcess = 0,
                 ApSelectInitVal = 0x00000000,
                 ApCswInitValue = 0x2300_0002,
                 NvicBaseAddress = 0xE000E000, //0xE000E000
@@ -230,7 +230,7 @@ namespace Stm32Fx
             // The three unique-ID words are read from the parameters before they are cleared
             // below, so the formatted ID has to be built first.
             string uniqueId = Stm32FxData.FormatUniqueId(Stm32FxParameters.McuUniqueDeviceID0, Stm32FxParameters.McuUniqueDeviceID1, Stm32FxParameters.McuUniqueDeviceID2);
-            Console.WriteLine("Dut{0} - CollectDeviceInfo: {1}", Dut, uniqueId);
+            Console.WriteLine("Dut{0} - CollectDeviceInfo: {1}", DutId, uniqueId);
             //Reset values, so GATS will not back propagate them.
             Stm32FxParameters.McuUniqueDeviceID0 = 0;
             Stm32FxParameters.McuUniqueDeviceID1 = 0;

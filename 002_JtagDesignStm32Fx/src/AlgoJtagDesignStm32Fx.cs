@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace JtagDesignStm32Fx {
     public class AlgoJtagDesignStm32Fx : IMicroBlaze {
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Byte offsets into the core's shared memory, one 32-bit word apart.
