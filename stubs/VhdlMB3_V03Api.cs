@@ -258,7 +258,8 @@ namespace AlgoPhy
 
         private byte[] Locate(uint address, out int index)
         {
-            foreach ((uint start, byte[] memory) in new[] { (FlashBase, _flash), (SystemBase, _system), (OptionBase, _optionBytes) })
+            // the flash is also aliased at 0, where the chip boots from
+            foreach ((uint start, byte[] memory) in new[] { (FlashBase, _flash), (0u, _flash), (SystemBase, _system), (OptionBase, _optionBytes) })
             {
                 if (address >= start && address - start < memory.Length)
                 {

@@ -92,6 +92,8 @@ namespace Stm32Fx
             IoVoltageLevels = VoltageLevels.Vcc3V3V;
 
             OptionByteProgFlag = OptionBytesProgramFlag.Disabled;
+            OptionByteDefaultValue = 0x0FFFAAEC;
+            OptionByteMask = 0x0FFFFFEF;
 
             PartNamesString = "STM32F427ZGT";
 
@@ -195,10 +197,16 @@ namespace Stm32Fx
                                     FlashStartAddress       = 0x08000000,
                                     OtpStartAddress = 0x1FFF7800, 
                                     OptionBytesStartAddress = 0x1FFFC000,
+                                    OptionBytesDefaultValue1 = OptionByteDefaultValue,
+                                    OptionBytesMask1 = OptionByteMask,
+
+                                    JtagId = 0x4BA00477,
+                                    McuIdRegister = 0xE0042000,
+                                    McuFlashSizeRegister = 0x1FFF7A22,
 
                 // sets the Config Values for MemoryTypeTableSTM32Fxx
                                     McuId          = McuId,
-                                    McuFlashSize   = 1048576,
+                                    McuFlashSize   = 0x4000000,
 
                                     DataMsbFirst = false,
 
@@ -225,6 +233,8 @@ namespace Stm32Fx
 
             // Operations used before regions are programmed
             PreRegionOperations.Add(new AlgoStm32FxIdCheck(api: FpgaApiMb3V03, param: Stm32FxParameters, stm32FxData: Stm32FxData));
+            // Reset: the power-up sequence, which ends in the NRST pulse
+            PreRegionOperations.Add(new AlgoStm32FxPowerUp(api: FpgaApiMb3V03, parameter: Stm32FxParameters));
             // The erase operation is also queued by ConstructOperationQueue for the erase job
             // settings.
             EraseOperation = (new AlgoStm32FxErase(FpgaApiMb3V03, Stm32FxParameters, Stm32FxData));
@@ -338,8 +348,7 @@ namespace Stm32Fx
                  //      Sequence: Reset
                  else if (jobBceProcess == Convert.ToInt32(JobBceProcessEraseBlankCheck.DoNotPerformBce))
                  {
-                     // Without erase, the second pre-region operation runs instead; only one is
-                     // added in Init, so this index needs a second entry.
+                     // Without erase, the second pre-region operation, the reset, runs instead.
                      retVal.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[1]));
                  }
                  
