@@ -41,7 +41,7 @@ namespace Example
                 if (pair.Length == 1)
                 {
                     bool pass = RunJob(host, pair[0], enabledRegions.ToArray());
-                    Console.WriteLine("{0}: {1}", pair[0], pass ? "pass" : "FAILED " + host.Message);
+                    Console.WriteLine("{0}: {1}", pair[0], pass ? "pass" : "FAILED");
                     passed &= pass;
                 }
                 else if (setting?.GetCustomAttribute<ProcessAttributesAttribute>() is ProcessAttributesAttribute process)
