@@ -171,6 +171,10 @@ namespace DataIO.Viper.Host
                     throw new InvalidOperationException($"{region.Name} is not valid");
                 }
             }
+            if (consumer.ModifiesDevice && !consumer.Validate(new Collection<DriverValidationError>()))
+            {
+                throw new InvalidOperationException($"{consumer.Name} is not valid");
+            }
             byte[] data = consumer is IRepeatDataV3 blankCheck ? Repeat(blankCheck.RepeatData, Length(region)) : Image(index, region);
             MultiSlice slice = new MultiSlice(region.NumSlices, data);
             Api.SetTransfer(region.StartAddress, data);

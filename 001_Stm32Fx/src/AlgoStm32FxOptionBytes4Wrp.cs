@@ -141,7 +141,7 @@ namespace Stm32Fx
 
             public bool Validate(Collection<DriverValidationError> errors)
             {
-                return false;
+                return true;
             }
 
             public bool Optional

@@ -227,7 +227,7 @@ namespace Stm32Fx
             apiResult = _params.AlgoJtagDesignStm32Fx.StartWriteBlockDma(_startOffset, (UInt32)(slice.Length), _params.ProgDelay);
             if (apiResult.Fail)
             {
-                throw new ViperException(ErrorCodes.VerifyFailed, apiResult.ResponseString);
+                throw new ViperException(ErrorCodes.ProgramFailed, apiResult.ResponseString);
             }
         }
 
@@ -272,7 +272,7 @@ namespace Stm32Fx
 
         public bool Validate(Collection<DriverValidationError> errors)
         {
-            return false;
+            return true;
         }
 
         public virtual bool Test(Collection<DriverValidationError> errors)

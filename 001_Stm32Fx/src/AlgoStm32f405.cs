@@ -203,9 +203,9 @@ namespace Stm32Fx
 
             OtpLock = new MemoryRegionV4("OTP Lock", 1, 16, 0, 0xff, 16, false, Stm32FxParameters.OtpLockStartAddress, parameters);
             MemoryRegions.Add(OtpLock);
-            OtpLock.Operations.Add(new AlgoStm32FxWrite(FpgaApiMb3V03, Stm32FxParameters, Stm32FxData, 32));
-            OtpLock.Operations.Add(new AlgoStm32FxRead(FpgaApiMb3V03, Stm32FxParameters, 32, Stm32FxParameters.OtpLockStartAddress));
-            OtpLock.Operations.Add(new AlgoStm32FxVerify(FpgaApiMb3V03, Stm32FxParameters, 32));
+            OtpLock.Operations.Add(new AlgoStm32FxWrite(FpgaApiMb3V03, Stm32FxParameters, Stm32FxData, 16));
+            OtpLock.Operations.Add(new AlgoStm32FxRead(FpgaApiMb3V03, Stm32FxParameters, 16, Stm32FxParameters.OtpLockStartAddress));
+            OtpLock.Operations.Add(new AlgoStm32FxVerify(FpgaApiMb3V03, Stm32FxParameters, 16));
 
             //OPTION BYTES
 
