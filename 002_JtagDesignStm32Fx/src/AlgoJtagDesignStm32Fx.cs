@@ -34,9 +34,9 @@ namespace JtagDesignStm32Fx {
             public const uint MB_DATA_FIFE = 88;
             public const uint MB_DATA_SIX = 92;
 
-            public const uint HS_CODE1 = 302011818;
-            public const uint HS_CODE2 = 1728096853;
-            public const uint HS_CODE3 = 3774873600;
+            public const uint HS_CODE1 = 0x120055AA;
+            public const uint HS_CODE2 = 0x6700AA55;
+            public const uint HS_CODE3 = 0xE1000000;
         }
         public class MbCommands {
             public const uint INIT = 1;
@@ -96,7 +96,7 @@ namespace JtagDesignStm32Fx {
         }
         public bool SetupInterface(bool dataMsbFirst) {
             //setup interface
-            uint dwValue = dataMsbFirst ? (uint)1 : (uint)0;
+            uint dwValue = dataMsbFirst ? 1u : 0u;
             _api.MBWriteMemory(dwValue, MbRegister.MB_INTERFACE_DATA_MSB_FIRST);
             _api.MBWriteMemory(MbCommands.INIT, MbRegister.MB_COMMAND_WORD);
             dwValue = WaitCommandExecution();
