@@ -9,6 +9,7 @@ using AlgoPhy;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
+using static JtagDesignStm32Fx.AlgoJtagDesignStm32Fx;
 
 namespace Stm32Fx
 {
@@ -48,19 +49,19 @@ namespace Stm32Fx
         public void HandshakeWithMbCodeAtStartup()
         {
             // see if MB program has started up
-            uint mbGpReg0 = _api.MBReadMemory(16, false);
+            uint mbGpReg0 = _api.MBReadMemory(MbRegister.MB_DATA, false);
 
             // wait 10 attempts until microblaze reports the correct value
             for (int i = 0; i < 10; i++)
             {
-                mbGpReg0 = _api.MBReadMemory(0, false);
-                if (mbGpReg0 == 0x120055AA)
+                mbGpReg0 = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
+                if (mbGpReg0 == MbRegister.HS_CODE1)
                 {
                     break;
                 }
             }
 
-            if (mbGpReg0 != 0x120055AA)
+            if (mbGpReg0 != MbRegister.HS_CODE1)
             {
                 // The loop stops early on a match, so reaching this point with a mismatch means
                 // all 10 reads returned something else.
@@ -68,18 +69,18 @@ namespace Stm32Fx
             }
 
             // set-up and enable MB Interrupt
-            _api.MBWriteMemory(15, 4, false);
+            _api.MBWriteMemory(15, MbRegister.MB_COMMAND_WORD, false);
 
             for (int i = 0; i < 10; i++)
             {
-                mbGpReg0 = _api.MBReadMemory(0, false);
-                if (mbGpReg0 == 0x6700AA55)
+                mbGpReg0 = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
+                if (mbGpReg0 == MbRegister.HS_CODE2)
                 {
                     break;
                 }
             }
 
-            if (mbGpReg0 != 0x6700AA55)
+            if (mbGpReg0 != MbRegister.HS_CODE2)
             {
                 throw new ViperException(ErrorCodes.ResourceNotAvailable,
                     " MB - ByteCode did not react to first initial handshake. ");
@@ -87,18 +88,18 @@ namespace Stm32Fx
 
             // This write to word 0 moves the byte code to the next stage. Word 0 must then change
             // to the second-handshake value within 10 reads.
-            _api.MBWriteMemory(0, 4, false);
+            _api.MBWriteMemory(0, MbRegister.MB_COMMAND_WORD, false);
 
             for (int i = 0; i < 10; i++)
             {
-                mbGpReg0 = _api.MBReadMemory(0, false);
-                if (mbGpReg0 == 0xE1000000)
+                mbGpReg0 = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
+                if (mbGpReg0 == MbRegister.HS_CODE3)
                 {
                     break;
                 }
             }
 
-            if (mbGpReg0 != 0xE1000000)
+            if (mbGpReg0 != MbRegister.HS_CODE3)
             {
                 throw new ViperException(ErrorCodes.ResourceNotAvailable,
                     " MB - ByteCode did not react to second handshake. ");
@@ -499,7 +500,7 @@ namespace Stm32Fx
                 {
                     // The value read from MicroBlaze memory word 72 is only logged, next to the
                     // last status value, before throwing.
-                    uint srAddrMirror = _api.MBReadMemory(72, false);
+                    uint srAddrMirror = _api.MBReadMemory(MbRegister.MB_DATA_ONE, false);
                     
                     Logger.Info(" rd erase SR Value = 0x{0:X4}, 0x{1:X4}  ", srAddrMirror, resp.ResponseValue);
                     throw new ViperException(ErrorCodes.OperationFailed, " Exceeded Erase Main Array timeout ... ");

@@ -403,7 +403,7 @@ namespace Stm32Fx
                  {
                      // Option bytes are queued only when OptionByteProgFlag converts to 0xFF;
                      // otherwise region 2 is skipped even if it is enabled.
-                     if (optionByteProgFlagVal == 0xFF)
+                     if (optionByteProgFlagVal == Convert.ToInt32(OptionBytesProgramFlag.Enabled))
                      {
                          switch (jobProcessVal)
                          {

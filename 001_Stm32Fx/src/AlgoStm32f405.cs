@@ -270,11 +270,11 @@ namespace Stm32Fx
                 // blank check.
                 var jobBceProcess = Convert.ToInt32(JobBceProcessEnum);
                 //Add erase operations
-                if (jobBceProcess == 3 || jobBceProcess == 1)
+                if (jobBceProcess == (int)JobBceProcessEraseBlankCheck.BlankCheckAfterEraseAllRegions || jobBceProcess == (int)JobBceProcessEraseBlankCheck.EraseOnlyAllRegions)
                     queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
 
                 //Add blank check operation.
-                if (jobBceProcess == 3 || jobBceProcess == 2)
+                if (jobBceProcess == (int)JobBceProcessEraseBlankCheck.BlankCheckAfterEraseAllRegions || jobBceProcess == (int)JobBceProcessEraseBlankCheck.BlankCheckEnabledRegions)
                     queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckAll, null, (int)MemoryRegionKeys.Flash));
 
                 //Add Programming operations to queue if region is enabled
@@ -320,7 +320,7 @@ namespace Stm32Fx
                             break;
                     }
                 }
-                if (enabledRegions != null && enabledRegions.Contains((int)MemoryRegionKeys.OptionBytes) && optionBytesProgFlag == 255)
+                if (enabledRegions != null && enabledRegions.Contains((int)MemoryRegionKeys.OptionBytes) && optionBytesProgFlag == (int)OptionBytesProgramFlag.Enabled)
                 {
                     switch (jobProcess)
                     {
