@@ -424,8 +424,8 @@ namespace Stm32Fx
 
         public void Run()
         {
-            MbApiResponseData resp = new MbApiResponseData();
-            bool readerrorpatch = false;
+            MbApiResponseData resp;
+            bool rdpReset = false;
             bool wrpReset = false;
 
             // Find out the protection for erase: Read or Write
@@ -447,14 +447,14 @@ namespace Stm32Fx
             if ((resp.ResponseValue & 0x0000FF00) != 0x0000AA00) 
             {
                 Logger.Info(" *** Erase: Read Protection detected");
-                readerrorpatch = true;
+                rdpReset = true;
                 // With read protection set, the chip is power-cycled into debug mode before the
                 // option bytes are touched.
                 _stm32FxData.ResetChipEnterDebugMode();
             }
 
-            // readerrorpatch: due to the erase need to the Option Bytes, restore the chip back to normal
-            if (readerrorpatch || wrpReset)
+            // rdpReset: due to the erase need to the Option Bytes, restore the chip back to normal
+            if (rdpReset || wrpReset)
             {
                 // Writing the default option value powers the chip down and up again, so debug
                 // mode is re-entered and the unique ID is read again afterwards.
@@ -466,7 +466,7 @@ namespace Stm32Fx
             
             // When read protection was found, only the option-byte rewrite above is done and the
             // explicit mass erase is skipped.
-            if (!readerrorpatch)
+            if (!rdpReset)
             {
                 _stm32FxData.UnlockFlash();
 

@@ -86,8 +86,8 @@ namespace Stm32Fx
 
             NumUserPages = 1024;
 
-            McuId = (uint) 0x419;                 // Communication ID from the device
-            McuFlashSize = (uint) (1 * 1024 * 1024);
+            McuId = 0x419;                 // Communication ID from the device
+            McuFlashSize = 1 * 1024 * 1024;
 
             IoVoltageLevels = VoltageLevels.Vcc3V3V;
 
@@ -189,7 +189,7 @@ namespace Stm32Fx
                                     JobProcess         = 0x00,
 
                                     ApSelectInitVal = 0x00000000,
-                                    ApCswInitValue = (uint) (0x20000000 | 0x02000000 | 0x01000000 | 0x00000002),
+                                    ApCswInitValue = 0x20000000 | 0x02000000 | 0x01000000 | 0x00000002,
 
                                     NvicBaseAddress = 0XE000E000,
                                     DwtBaseAddress  = 0xE0001000,
@@ -237,13 +237,13 @@ namespace Stm32Fx
             PreRegionOperations.Add(new AlgoStm32FxPowerUp(api: FpgaApiMb3V03, parameter: Stm32FxParameters));
             // The erase operation is also queued by ConstructOperationQueue for the erase job
             // settings.
-            EraseOperation = (new AlgoStm32FxErase(FpgaApiMb3V03, Stm32FxParameters, Stm32FxData));
+            EraseOperation = new AlgoStm32FxErase(FpgaApiMb3V03, Stm32FxParameters, Stm32FxData);
 
             #region Flash Memory Region
             
             // Flash is added first, so it is region index 0 in MemoryRegions and in the
             // enabledRegions arrays used by ConstructOperationQueue.
-            Flash = new MemoryRegionV4("Flash", NumUserPages, sliceSize:      1024L, repeatLength: 0L, repeatData: 0xFF,optimalTransferSize: 1024L, optional: false, slicedDict: slicedDict, startAddress: (long) Stm32FxParameters.FlashStartAddress);
+            Flash = new MemoryRegionV4("Flash", NumUserPages, sliceSize:      1024L, repeatLength: 0L, repeatData: 0xFF,optimalTransferSize: 1024L, optional: false, slicedDict: slicedDict, startAddress: Stm32FxParameters.FlashStartAddress);
             MemoryRegions.Add(Flash);
             // Page size passed here has to match the Flash slice size of 1024 bytes, as blank
             // check offsets are slice index times slice size.
@@ -256,7 +256,7 @@ namespace Stm32Fx
 
             #region Customer Memory Region (OTP)
             // OTP is added second and becomes region index 1, a single 512-byte slice.
-            OtpMemory = new MemoryRegionV4("OTP",numSlices: 1L, sliceSize: 512L,repeatLength: 0L, repeatData: 0xFF,optimalTransferSize: 512L, optional: false, slicedDict: slicedDict, startAddress: (long) Stm32FxParameters.OtpStartAddress);
+            OtpMemory = new MemoryRegionV4("OTP",numSlices: 1L, sliceSize: 512L,repeatLength: 0L, repeatData: 0xFF,optimalTransferSize: 512L, optional: false, slicedDict: slicedDict, startAddress: Stm32FxParameters.OtpStartAddress);
             MemoryRegions.Add(OtpMemory);
             OtpMemory.Operations.Add(new AlgoStm32FxWrite(api: FpgaApiMb3V03, parameters: Stm32FxParameters, stm32FxData: Stm32FxData, writePageSize: 512L));
             OtpMemory.Operations.Add(new AlgoStm32FxRead(FpgaApiMb3V03, Stm32FxParameters, 512L, Stm32FxParameters.OtpStartAddress));
@@ -265,13 +265,13 @@ namespace Stm32Fx
             #endregion
 
             #region Option Byte
-            IDictionary<string, string> d = new Dictionary<string, string> {
+            IDictionary<string, string> optionBytesParameters = new Dictionary<string, string> {
                                                                                { "IsDataAlgoBound", "true" },
                                                                            };
 
             // Option bytes become region index 2; they use FpgaApi directly rather than the cast
             // FpgaApiMb3V03.
-            OptionBytes = new AlgoStm32FxOptionBytes4Wrp(name: "Option Bytes", memoryMapOffset: Stm32FxParameters.OptionBytesStartAddress, api: FpgaApi,parameters: Stm32FxParameters, stm32FxData: Stm32FxData, regionFeature: d);
+            OptionBytes = new AlgoStm32FxOptionBytes4Wrp(name: "Option Bytes", memoryMapOffset: Stm32FxParameters.OptionBytesStartAddress, api: FpgaApi,parameters: Stm32FxParameters, stm32FxData: Stm32FxData, regionFeature: optionBytesParameters);
 
             MemoryRegions.Add(OptionBytes);
 
@@ -300,13 +300,11 @@ namespace Stm32Fx
             EmptyAttribute idCode             = new EmptyAttribute();
             EmptyAttribute wizardStepResponse = new EmptyAttribute();
 
-            DriverMap< int, EmptyAttribute, EmptyAttribute > fc = new DriverMap<int, EmptyAttribute, EmptyAttribute>(
+            DriverMap< int, EmptyAttribute, EmptyAttribute > container = new DriverMap<int, EmptyAttribute, EmptyAttribute>(
                                                      1,
                                                      idCode,
                                                      wizardStepResponse);
-            string rv = JsonConvert.SerializeObject(fc);
-
-            return rv;
+            return JsonConvert.SerializeObject(container);
         }
 
         #endregion
@@ -362,7 +360,6 @@ namespace Stm32Fx
                          // never blank-checked.
                          retVal.Enqueue(new DriverOperation(DriverOperationType.BlankCheckAll, enabledRegions: new int[] {0}));
                  }
-// 1
                  if (enabledRegions != null && enabledRegions.Contains(0))
                  {
                      // Job value 0 programs then verifies, 1 only verifies; any other value adds
@@ -381,7 +378,6 @@ namespace Stm32Fx
                      }
                  }
 
-// 2
                  if (enabledRegions != null && enabledRegions.Contains(1))
                  {
                      switch (jobProcessVal)
@@ -398,7 +394,6 @@ namespace Stm32Fx
                      }
                  }
 
-// 3
                  if ((enabledRegions != null) && enabledRegions.Contains(2))
                  {
                      // Option bytes are queued only when OptionByteProgFlag converts to 0xFF;

@@ -24,7 +24,7 @@ namespace Stm32Fx
         
         public AlgoStm32FxBlankCheck(AlgoPhy.IAlgoFpgaApi api, AlgoStm32FxParameters parameters, long pageSize)
         {
-            _parms= parameters;
+            _params= parameters;
             _api = api;
             enabled = true;
 
@@ -40,7 +40,7 @@ namespace Stm32Fx
             }
 
         }
-        AlgoStm32FxParameters _parms;
+        AlgoStm32FxParameters _params;
         long _pageSize;
         uint _startOffset;
         IAlgoFpgaApi _api;
@@ -121,7 +121,7 @@ namespace Stm32Fx
         {
             // Starts the DMA compare at the offset set by BeginRange; any failure aborts the job
             // with the response text.
-            MbApiResponse response = _parms.AlgoJtagDesignStm32Fx.StartVerifyBlockDma(_startOffset, (uint) slice.Length);
+            MbApiResponse response = _params.AlgoJtagDesignStm32Fx.StartVerifyBlockDma(_startOffset, (uint) slice.Length);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.AlgorithmFailure, response.ResponseString);
@@ -135,7 +135,7 @@ namespace Stm32Fx
         {
             // Waits for the compare started in BeginWrite; a mismatch or timeout is reported here
             // as an algorithm failure.
-            MbApiResponse response = _parms.AlgoJtagDesignStm32Fx.WaitBlockDma(_startOffset, (uint)slice.Length);
+            MbApiResponse response = _params.AlgoJtagDesignStm32Fx.WaitBlockDma(_startOffset, (uint)slice.Length);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.AlgorithmFailure, response.ResponseString);

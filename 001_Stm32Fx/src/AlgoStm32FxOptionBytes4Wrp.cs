@@ -19,7 +19,7 @@ namespace Stm32Fx
     /// </summary>
     public class AlgoStm32FxOptionBytes4Wrp : MemoryRegionV4, IRegionValidation
     {
-        protected static readonly DAIOLogger LoggerTest = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Static, so every instance and the nested operations share it. The constructor sets it to
@@ -61,8 +61,8 @@ namespace Stm32Fx
         }
         public bool Validate(ref Collection<DriverValidationError> errors)
         {
-            LoggerTest.Info(" Validate 4WRP - BeginWrite: ReadProtection: 0x{0:X2} ", RdpUserOptionByte);
-            LoggerTest.Info(" Validate 4WRP - BeginWrite: WriteProtection: 0x{0:X2} ", NWrPiOptionByte);
+            Logger.Info(" Validate 4WRP - BeginWrite: ReadProtection: 0x{0:X2} ", RdpUserOptionByte);
+            Logger.Info(" Validate 4WRP - BeginWrite: WriteProtection: 0x{0:X2} ", NWrPiOptionByte);
             return false;
         }
 
@@ -106,8 +106,6 @@ namespace Stm32Fx
 
             public void EndWrite(IMultiSlice slice)
             {
-                MbApiResponseData apiResult = new MbApiResponseData();
-
                 // Unlocking comes before the OPTCR value is written. On this family OPTCR is
                 // write-locked until the option key pair has been given.
                 _stm32FxData.UnlockOptionBytes();

@@ -40,14 +40,14 @@ namespace Stm32Fx
         public void Read(IMultiSlice dataSlice)
         {
             MbApiResponse apiResponse;
-            UInt32 regValue;
+            UInt32 startAddress;
             // Absolute address = start + SliceOffset * page size. Example: start 0x08000000,
             // offset 3 and page 0x4000 give 0x0800C000. The cast keeps only the low 32 bits.
-            regValue = (UInt32)(_memStartAddr + dataSlice.SliceOffset * _pageSize);
+            startAddress = (UInt32)(_memStartAddr + dataSlice.SliceOffset * _pageSize);
 
             // Reads dataSlice.Length bytes straight into dataSlice.Data. A failure throws
             // JtagReadError.
-            apiResponse = _params.AlgoJtagDesignStm32Fx.ReadBlockDma(regValue, (int)(dataSlice.Length), dataSlice.Data);
+            apiResponse = _params.AlgoJtagDesignStm32Fx.ReadBlockDma(startAddress, (int)(dataSlice.Length), dataSlice.Data);
             if (apiResponse.Fail)
             {
                 throw new ViperException(ErrorCodes.JtagReadError, apiResponse.ResponseString);
