@@ -11,7 +11,6 @@ using DataIO.Viper.DriverInterface.Driver;
 using JtagDesignStm32Fx;
 
 using System.Collections.ObjectModel;
-using Collections = System.Collections;
 using AlgoBase;
 using AlgoPhy.FpgaDesign;
 using DataIO.Logger;
@@ -220,7 +219,7 @@ namespace Stm32Fx
             Stm32FxData.Init(FpgaApiMb3V03, Stm32FxParameters);
 
             // Registry for the slice sizes  
-            Collections.Generic.IDictionary<string, string> slicedDict = new Dictionary<string, string>
+            IDictionary<string, string> slicedDict = new Dictionary<string, string>
                                                                          {
                                                                              {"MaxSubRangeSize", "262144"}
                                                                          };

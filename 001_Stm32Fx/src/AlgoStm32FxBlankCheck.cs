@@ -5,7 +5,6 @@ using AlgoPhy;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 
-using Collections = System.Collections;
 using AlgoFoundation;
 using DataIO.Viper.DriverBase.Algorithm;
 using DataIO.Logger;
